@@ -49,8 +49,6 @@ def windows(title):
     return [int(line) for line in found.stdout.split()]
 
 
-def new_window(title, known=()):
-    return wait(lambda: next((window for window in windows(title) if window not in known), None))
 
 
 def text(window):
@@ -60,8 +58,9 @@ def text(window):
     return " ".join(words.split())
 
 
-def shows(window, words):
-    wait(lambda: words in text(window))
+def find(title, words):
+    """The window with this title that shows these words, once one does."""
+    return wait(lambda: next((window for window in windows(title) if words in text(window)), None))
 
 
 def keys(window, *names):
@@ -94,14 +93,13 @@ def click_close(window):
 def open_app(folder, home, *args):
     """Starts the launcher and waits until the window shows the worker's page."""
     launcher = start(folder, home, *args)
-    window = new_window("Podcast USB")
-    shows(window, "Ready. No task is running.")
+    window = find("Podcast USB", "Ready. No task is running.")
     return launcher, window, json.loads((data(home) / "session.json").read_text())
 
 
 def call(session, path, body):
     address, token = session["url"].split("#")
-    request = urllib.request.Request(address + path, json.dumps(body).encode(), {"X-App-Token": token})
+    request = urllib.request.Request(address + path, body and json.dumps(body).encode(), {"X-App-Token": token})
     return json.load(urllib.request.urlopen(request))
 
 
@@ -142,7 +140,93 @@ def test_first_start_runs_setup_and_a_failed_setup_stops(tmp_path, home):
     shutil.copytree(BUILD, broken, symlinks=True)
     (broken / "Setup.ps1").unlink()
     launcher = start(broken, home)
-    warning = new_window("Podcast USB")
-    shows(warning, "First-time setup could not finish")
+    warning = find("Podcast USB", "First-time setup could not finish")
     keys(warning, "Return")
     assert launcher.wait(30) == 1
+
+
+def test_link_is_handed_to_the_worker_and_an_idle_close_quits_it(ready, home):
+    launcher, window, session = open_app(ready, home, LINK)
+    assert "Audiobook 42 from https://books.example/library" in text(window)
+    assert not (data(home) / "book-handoff.json").exists()
+    click_close(window)
+    assert launcher.wait(30) == 0
+    wait(lambda: not running(session["pid"]), 10)
+
+
+def test_close_while_busy_keeps_running_finishes_or_cancels(ready, home, tmp_path):
+    source, usb = tmp_path / "source", tmp_path / "usb"
+    source.mkdir()
+    for number in range(3):
+        (source / f"episode{number}.mp3").write_bytes(os.urandom(200_000))
+    for choice in ["finish", "cancel"]:
+        shutil.rmtree(usb, ignore_errors=True)
+        usb.mkdir()
+        (usb / "kept.mp3").write_bytes(b"old")
+        launcher, window, session = open_app(ready, home)
+        call(session, "api/prepare", {"source": str(source), "usb": str(usb), "rate": 60_000})
+        click_close(window)
+        prompt = find("Close Podcast USB?", "USB update:")
+        if choice == "finish":
+            keys(prompt, "Return")
+            wait(lambda: not windows("Close Podcast USB?"))
+            assert windows("Podcast USB") == [window] and call(session, "api/status", None)["busy"]
+            click_close(window)
+            prompt = find("Close Podcast USB?", "Something is still running")
+        keys(prompt, "Tab", "Return") if choice == "finish" else keys(prompt, "Tab", "Tab", "Return")
+        assert launcher.wait(60) == 0
+        after = sorted(path.name for path in usb.iterdir())
+        assert after == (["episode0.mp3", "episode1.mp3", "episode2.mp3", "kept.mp3"] if choice == "finish" else ["kept.mp3"])
+        assert (usb / "kept.mp3").read_bytes() == b"old"
+
+
+REFUSING_WORKER = """
+import http.server, json, os
+class Worker(http.server.BaseHTTPRequestHandler):
+    def answer(self, code, body):
+        self.send_response(code)
+        self.end_headers()
+        self.wfile.write(json.dumps(body).encode())
+    def do_GET(self):
+        self.answer(200, {"busy": True, "kind": "prepare", "message": "Copying.", "can_cancel": True})
+    def do_POST(self):
+        self.answer(409, {"error": "The worker refused to close."})
+    def log_message(self, *args):
+        pass
+server = http.server.HTTPServer(("127.0.0.1", 0), Worker)
+with open(os.path.expanduser("~/.local/share/PodcastUSB/session.json"), "w") as file:
+    json.dump({"pid": os.getpid(), "url": f"http://127.0.0.1:{server.server_port}/#{'t' * 24}"}, file)
+server.serve_forever()
+"""
+
+
+def test_a_refused_close_shows_the_workers_error(ready, home, tmp_path):
+    folder = tmp_path / "app"
+    shutil.copytree(ready, folder, symlinks=True)
+    (folder / "app.py").write_text(REFUSING_WORKER)
+    launcher = start(folder, home)
+    window = find("Podcast USB", "Copying.")
+    session = json.loads((data(home) / "session.json").read_text())
+    click_close(window)
+    keys(find("Close Podcast USB?", "stops preparation"), "Tab", "Tab", "Return")
+    keys(find("Podcast USB", "The worker refused to close."), "Return")
+    time.sleep(2)
+    assert launcher.poll() is None and windows("Podcast USB") == [window]
+    launcher.kill()
+    os.kill(session["pid"], signal.SIGKILL)
+
+
+def test_a_worker_that_stops_on_its_own_closes_the_window(ready, home):
+    launcher, window, session = open_app(ready, home)
+    os.kill(session["pid"], signal.SIGKILL)
+    keys(find("Podcast USB", "The background program stopped unexpectedly"), "Return")
+    assert launcher.wait(30) == 0
+
+
+def test_a_worker_that_does_not_start_closes_the_window(ready, home, tmp_path):
+    folder = tmp_path / "app"
+    shutil.copytree(ready, folder, symlinks=True)
+    (folder / "app.py").unlink()
+    launcher = start(folder, home)
+    keys(find("Podcast USB", "The background program did not start"), "Return")
+    assert launcher.wait(30) == 0
