@@ -57,7 +57,9 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
+#pragma warning disable CS0067 // Never raised: the stand-in runs no scripts, so no page asks for a new window.
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+#pragma warning restore CS0067
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
