@@ -19,10 +19,16 @@ def set_idle(message):
                  transfer={"batch_percent": 0, "batch_eta": None})
 
 
+def stop_if_cancelled(staging):
+    """A cancel removes the staging folder, so the USB stays as it was, and ends the worker."""
+    if close_mode == "cancel":
+        shutil.rmtree(staging)
+        os._exit(0)
+
+
 def prepare(source, usb, rate):
     """Copies each file of source in chunks into a staging folder inside usb, at rate bytes per second
-    when one is given, then commits by moving the staged files into usb. A cancel removes the staging
-    folder, so the USB stays as it was."""
+    when one is given, then commits by moving the staged files into usb."""
     names = sorted(name for name in os.listdir(source) if os.path.isfile(os.path.join(source, name)))
     total = sum(os.path.getsize(os.path.join(source, name)) for name in names) or 1
     staging = os.path.join(usb, STAGING)
@@ -33,10 +39,7 @@ def prepare(source, usb, rate):
         size, done = os.path.getsize(os.path.join(source, name)), 0
         with open(os.path.join(source, name), "rb") as reader, open(os.path.join(staging, name), "wb") as writer:
             while data := reader.read(chunk):
-                if close_mode == "cancel":
-                    writer.close()
-                    shutil.rmtree(staging)
-                    os._exit(0)
+                stop_if_cancelled(staging)
                 writer.write(data)
                 written, done = written + len(data), done + len(data)
                 if rate:
@@ -48,9 +51,7 @@ def prepare(source, usb, rate):
                                  preparation_eta=(total - written) / speed, processing_queue_eta=(total - written) / speed,
                                  transfer={"batch_percent": 100 * written / total, "batch_eta": (total - written) / speed})
     with lock:
-        if close_mode == "cancel":
-            shutil.rmtree(staging)
-            os._exit(0)
+        stop_if_cancelled(staging)
         state.update(message="Committing the USB update.", committing=True, can_cancel=False, processing_title="",
                      processing_eta=None)
     for name in names:
