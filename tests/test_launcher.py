@@ -49,8 +49,6 @@ def windows(title):
     return [int(line) for line in found.stdout.split()]
 
 
-
-
 def text(window):
     """What the window shows, read off a screenshot."""
     picture = subprocess.run(["import", "-window", str(window), "png:-"], capture_output=True, check=True).stdout
@@ -76,6 +74,7 @@ def click_close(window):
     x.XInternAtom.restype = ctypes.c_ulong
     x.XInternAtom.argtypes = [ctypes.c_void_p, ctypes.c_char_p, ctypes.c_int]
     x.XSendEvent.argtypes = [ctypes.c_void_p, ctypes.c_ulong, ctypes.c_int, ctypes.c_long, ctypes.c_void_p]
+    x.XCloseDisplay.argtypes = [ctypes.c_void_p]
 
     class ClientMessage(ctypes.Structure):
         _fields_ = [("type", ctypes.c_int), ("serial", ctypes.c_ulong), ("send_event", ctypes.c_int),
@@ -86,7 +85,6 @@ def click_close(window):
                             message_type=x.XInternAtom(display, b"WM_PROTOCOLS", 0))
     message.data[0] = x.XInternAtom(display, b"WM_DELETE_WINDOW", 0)
     x.XSendEvent(display, window, 0, 0, ctypes.byref(message))
-    x.XCloseDisplay.argtypes = [ctypes.c_void_p]
     x.XCloseDisplay(display)
 
 
