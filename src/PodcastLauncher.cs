@@ -205,7 +205,7 @@ internal sealed class PodcastWindow : Form
                     try
                     {
                         var candidate = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(sessionPath));
-                        if (candidate.ContainsKey("pid") && Convert.ToInt32(candidate["pid"]) == worker.Id)
+                        if (candidate != null && candidate.ContainsKey("pid") && Convert.ToInt32(candidate["pid"]) == worker.Id)
                         {
                             session = candidate;
                             break;
@@ -357,7 +357,7 @@ internal sealed class PodcastWindow : Form
         if (seconds <= 0) return "finished";
         if (seconds < 60) return "about " + Math.Ceiling(seconds).ToString() + " seconds";
         if (seconds < 3600) return "about " + Math.Ceiling(seconds / 60).ToString() + " minutes";
-        return "about " + Math.Floor(seconds / 3600).ToString() + " hours " + Math.Ceiling((seconds % 3600) / 60).ToString() + " minutes";
+        return "about " + Math.Floor(Math.Ceiling(seconds / 60) / 60).ToString() + " hours " + (Math.Ceiling(seconds / 60) % 60).ToString() + " minutes";
     }
 
     private static string CloseInformation(Dictionary<string, object> status)
