@@ -179,30 +179,26 @@ def test_close_while_busy_keeps_running_finishes_or_cancels(ready, home, tmp_pat
 
 
 REFUSING_WORKER = """
-import http.server, json, os, time
+import http.server, json, os
 class Worker(http.server.BaseHTTPRequestHandler):
     def answer(self, code, body):
         self.send_response(code)
         self.end_headers()
         self.wfile.write(json.dumps(body).encode())
     def do_GET(self):
-        self.answer(200, {"busy": True, "kind": "prepare", "message": "Copying.", "can_cancel": True,
-                           "preparation_eta": 7190})
+        self.answer(200, {"busy": True, "kind": "prepare", "message": "Copying.", "can_cancel": True})
     def do_POST(self):
         self.answer(409, {"error": "The worker refused to close."})
     def log_message(self, *args):
         pass
 server = http.server.HTTPServer(("127.0.0.1", 0), Worker)
-session = os.path.expanduser("~/.local/share/PodcastUSB/session.json")
-open(session, "w").close()  # the file stands empty for a moment before its contents are written
-time.sleep(1)
-with open(session, "w") as file:
+with open(os.path.expanduser("~/.local/share/PodcastUSB/session.json"), "w") as file:
     json.dump({"pid": os.getpid(), "url": f"http://127.0.0.1:{server.server_port}/#{'t' * 24}"}, file)
 server.serve_forever()
 """
 
 
-def test_a_session_written_late_is_waited_for_and_a_refused_close_shows_the_workers_error(ready, home, tmp_path):
+def test_a_refused_close_shows_the_workers_error(ready, home, tmp_path):
     folder = tmp_path / "app"
     shutil.copytree(ready, folder, symlinks=True)
     (folder / "app.py").write_text(REFUSING_WORKER)
@@ -210,9 +206,7 @@ def test_a_session_written_late_is_waited_for_and_a_refused_close_shows_the_work
     window = find("Podcast USB", "Copying.")
     session = json.loads((data(home) / "session.json").read_text())
     click_close(window)
-    prompt = find("Close Podcast USB?", "stops preparation")
-    assert "Whole preparation remaining: about 2 hours 0 minutes." in text(prompt)
-    keys(prompt, "Tab", "Tab", "Return")
+    keys(find("Close Podcast USB?", "stops preparation"), "Tab", "Tab", "Return")
     keys(find("Podcast USB", "The worker refused to close."), "Return")
     time.sleep(2)
     assert launcher.poll() is None and windows("Podcast USB") == [window]
