@@ -440,10 +440,10 @@ internal sealed class PodcastWindow : Form
                 var choice = ConfirmActiveClose(current);
                 if (choice == DialogResult.Cancel) return;
                 var payload = new System.Net.Http.StringContent(json.Serialize(new Dictionary<string, string> { { "mode", choice == DialogResult.Yes ? "cancel" : "finish" } }), System.Text.Encoding.UTF8, "application/json");
-                var metadata = await client.PostAsync(new Uri(address, "api/request-close"), payload);
-                if (!metadata.IsSuccessStatusCode)
+                var closeResponse = await client.PostAsync(new Uri(address, "api/request-close"), payload);
+                if (!closeResponse.IsSuccessStatusCode)
                 {
-                    var response = json.Deserialize<Dictionary<string, object>>(await metadata.Content.ReadAsStringAsync());
+                    var response = json.Deserialize<Dictionary<string, object>>(await closeResponse.Content.ReadAsStringAsync());
                     MessageBox.Show(this, Convert.ToString(response["error"]), "Podcast USB", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
@@ -456,8 +456,8 @@ internal sealed class PodcastWindow : Form
             }
             // The status said idle, but the worker may refuse the quit if a task started since; a
             // failure status is treated as busy.
-            var response2 = await client.PostAsync(new Uri(address, "api/quit"), new System.Net.Http.StringContent("{}", System.Text.Encoding.UTF8, "application/json"));
-            if (!response2.IsSuccessStatusCode)
+            var quitResponse = await client.PostAsync(new Uri(address, "api/quit"), new System.Net.Http.StringContent("{}", System.Text.Encoding.UTF8, "application/json"));
+            if (!quitResponse.IsSuccessStatusCode)
             {
                 MessageBox.Show(this, "A task is running. Let it finish before closing the app.", "Podcast USB", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
